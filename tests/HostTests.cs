@@ -8,6 +8,7 @@ using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
+using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using Xunit;
 
@@ -16,7 +17,7 @@ namespace Whale.Tests
     // Drives the real Host window as Main sets it up, against pages served on loopback.
     public class HostTests : IDisposable
     {
-        const string Page = "<p>hello whale</p>";
+        const string Page = "<p>hello whale</p><a href=\"new.html\" target=\"_blank\">n</a><a href=\"f.zip\" download>d</a><a href=\"app.html\">p</a>";
         const BindingFlags Hidden = BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
         List<string> hits = new List<string>();
         Form f;
@@ -89,6 +90,12 @@ namespace Whale.Tests
 
         void Key(Keys k) { typeof(Control).GetMethod("OnKeyDown", Hidden).Invoke(f, new object[] { new KeyEventArgs(k) }); }
 
+        void Click(string text)
+        {
+            LinkLabel ll = View.Controls.OfType<LinkLabel>().First(delegate(LinkLabel l) { return l.Text == text; });
+            typeof(LinkLabel).GetMethod("OnLinkClicked", Hidden).Invoke(ll, new object[] { new LinkLabelLinkClickedEventArgs(ll.Links[0]) });
+        }
+
         [Fact]
         public void LoadsThePageOverTheSplash()
         {
@@ -131,6 +138,30 @@ namespace Whale.Tests
             Assert.True(Until(delegate { return Hits == 2; }, 10000));
             Key(Keys.Control | Keys.R);
             Assert.True(Until(delegate { return Hits == 3; }, 10000));
+        }
+
+        [Fact]
+        public void NewWindowAndDownloadLinksGoOutsidePlainLinksNavigate()
+        {
+            Loaded("");
+            bool nw = false, dl = false;
+            View.CoreWebView2.NewWindowRequested += delegate(object s, CoreWebView2NewWindowRequestedEventArgs a) { nw = a.Handled && a.Uri.EndsWith("/new.html"); };
+            View.CoreWebView2.DownloadStarting += delegate(object s, CoreWebView2DownloadStartingEventArgs a) { dl = a.Handled && a.DownloadOperation.Uri.EndsWith("/f.zip"); };
+            Click("n");
+            Click("d");
+            Assert.True(nw && dl);
+            Until(delegate { return false; }, 500);
+            Assert.Equal(new string[] { "/app.html" }, hits);
+            Click("p");
+            Assert.True(Until(delegate { return Hits == 2; }, 10000));
+        }
+
+        [Fact]
+        public void CtrlShiftIOpensThePageSource()
+        {
+            Loaded("");
+            Key(Keys.Control | Keys.Shift | Keys.I);
+            Assert.Equal(Page, Application.OpenForms.Cast<Form>().First(delegate(Form o) { return o != f; }).Controls[0].Text);
         }
     }
 }

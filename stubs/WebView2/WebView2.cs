@@ -1,5 +1,5 @@
 // Stand-in for the Microsoft WebView2 runtime (Edge), which exists only on Windows.
-// Only what Host.cs uses: it fetches the page over HTTP and shows its text; it renders nothing.
+// Only what Host.cs uses: it fetches the page over HTTP and shows its text and links; it renders nothing.
 using System;
 using System.Drawing;
 using System.IO;
@@ -65,6 +65,7 @@ namespace Microsoft.Web.WebView2.Core
         public event EventHandler<CoreWebView2NewWindowRequestedEventArgs> NewWindowRequested;
         public event EventHandler<CoreWebView2DownloadStartingEventArgs> DownloadStarting;
         public event EventHandler<CoreWebView2NavigationCompletedEventArgs> NavigationCompleted;
+        // no renderer process here, so nothing raises it
         public event EventHandler<CoreWebView2ProcessFailedEventArgs> ProcessFailed;
 
         public CoreWebView2(Control v) { view = v; }
@@ -101,11 +102,53 @@ namespace Microsoft.Web.WebView2.Core
                 lb.AutoSize = true;
                 lb.Text = WebUtility.HtmlDecode(Regex.Replace(Regex.Replace(page, "<[^>]*>", ""), @"\n\s*\n", "\n")).Trim();
                 view.Controls.Add(lb);
+                foreach (Match m in Regex.Matches(page, @"<a\b([^>]*)>([\s\S]*?)</a>", RegexOptions.IgnoreCase))
+                {
+                    string at = m.Groups[1].Value;
+                    Uri to = new Uri(target, WebUtility.HtmlDecode(Regex.Match(at, "href\\s*=\\s*[\"']?([^\"'\\s>]*)").Groups[1].Value));
+                    bool blank = Regex.IsMatch(at, "target\\s*=\\s*[\"']?_blank", RegexOptions.IgnoreCase);
+                    bool down = Regex.IsMatch(at, @"\bdownload\b", RegexOptions.IgnoreCase);
+                    LinkLabel ll = new LinkLabel();
+                    ll.AutoSize = true;
+                    ll.LinkColor = Color.DeepSkyBlue;
+                    ll.Text = WebUtility.HtmlDecode(Regex.Replace(m.Groups[2].Value, "<[^>]*>", "")).Trim();
+                    ll.LinkClicked += delegate
+                    {
+                        if (blank)
+                        {
+                            CoreWebView2NewWindowRequestedEventArgs a2 = new CoreWebView2NewWindowRequestedEventArgs();
+                            a2.Uri = to.AbsoluteUri;
+                            if (NewWindowRequested != null) NewWindowRequested(this, a2);
+                        }
+                        else if (down)
+                        {
+                            CoreWebView2DownloadStartingEventArgs a2 = new CoreWebView2DownloadStartingEventArgs();
+                            a2.DownloadOperation = new CoreWebView2DownloadOperation();
+                            a2.DownloadOperation.Uri = to.AbsoluteUri;
+                            if (DownloadStarting != null) DownloadStarting(this, a2);
+                        }
+                        else Navigate(to.AbsoluteUri);
+                    };
+                    view.Controls.Add(ll);
+                }
             }
             if (NavigationCompleted != null) NavigationCompleted(this, a);
         }
 
-        public void OpenDevToolsWindow() { }
+        public void OpenDevToolsWindow()
+        {
+            Form f = new Form();
+            f.Text = "DevTools - " + uri;
+            f.Size = new Size(800, 600);
+            TextBox tb = new TextBox();
+            tb.Multiline = true;
+            tb.ReadOnly = true;
+            tb.ScrollBars = ScrollBars.Both;
+            tb.Dock = DockStyle.Fill;
+            tb.Text = html;
+            f.Controls.Add(tb);
+            f.Show();
+        }
     }
 }
 
