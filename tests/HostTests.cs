@@ -146,7 +146,7 @@ namespace Whale.Tests
             Loaded("");
             bool nw = false, dl = false;
             View.CoreWebView2.NewWindowRequested += delegate(object s, CoreWebView2NewWindowRequestedEventArgs a) { nw = a.Handled && a.Uri.EndsWith("/new.html"); };
-            View.CoreWebView2.DownloadStarting += delegate(object s, CoreWebView2DownloadStartingEventArgs a) { dl = a.Handled && a.DownloadOperation.Uri.EndsWith("/f.zip"); };
+            View.CoreWebView2.DownloadStarting += delegate(object s, CoreWebView2DownloadStartingEventArgs a) { dl = a.Handled && a.Cancel && a.DownloadOperation.Uri.EndsWith("/f.zip"); };
             Click("n");
             Click("d");
             Assert.True(nw && dl);

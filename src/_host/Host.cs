@@ -181,6 +181,7 @@ namespace Whale
             core.DownloadStarting += delegate(object s2, CoreWebView2DownloadStartingEventArgs a2)
             {
                 a2.Handled = true;
+                a2.Cancel = true;
                 try { OpenExternal(a2.DownloadOperation.Uri); } catch { }
             };
             core.NavigationCompleted += delegate(object s2, CoreWebView2NavigationCompletedEventArgs a2)

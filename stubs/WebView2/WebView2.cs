@@ -52,7 +52,7 @@ namespace Microsoft.Web.WebView2.Core
     public class CoreWebView2DownloadOperation { public string Uri; }
     public class CoreWebView2DownloadStartingEventArgs : EventArgs
     {
-        public bool Handled;
+        public bool Handled, Cancel;
         public CoreWebView2DownloadOperation DownloadOperation;
     }
     public class CoreWebView2ProcessFailedEventArgs : EventArgs { }
@@ -126,6 +126,12 @@ namespace Microsoft.Web.WebView2.Core
                             a2.DownloadOperation = new CoreWebView2DownloadOperation();
                             a2.DownloadOperation.Uri = to.AbsoluteUri;
                             if (DownloadStarting != null) DownloadStarting(this, a2);
+                            // Handled only hides the download; it goes on into Downloads unless Cancel is set
+                            if (!a2.Cancel) ThreadPool.QueueUserWorkItem(delegate
+                            {
+                                string d = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
+                                try { Directory.CreateDirectory(d); using (WebClient c = new WebClient()) c.DownloadFile(to, Path.Combine(d, Path.GetFileName(to.LocalPath))); } catch { }
+                            });
                         }
                         else Navigate(to.AbsoluteUri);
                     };
